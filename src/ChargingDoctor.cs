@@ -27,6 +27,12 @@ internal sealed class Finding {
         Chips.Add(new KeyValuePair<string, Tone>(text, tone)); return this;
     }
     /// <summary>
+    /// A chip that only states a fact carries no tone of its own.
+    /// </summary>
+    public Finding Chip(string text) {
+        return Chip(text, Tone.Neutral);
+    }
+    /// <summary>
     /// A second call replaces the earlier fix and its button text.
     /// </summary>
     public Finding Action(string text, Fix fix) {
