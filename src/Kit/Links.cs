@@ -14,7 +14,11 @@ namespace LanmeLio.Kit
         {
             try
             {
-                using (Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })) { }
+                // Mono's shell execute never hands an address on to xdg-open, so outside Windows the
+                // address goes to xdg-open directly.
+                bool unix = Environment.OSVersion.Platform == PlatformID.Unix;
+                using (Process.Start(unix ? new ProcessStartInfo("xdg-open", "\"" + url + "\"")
+                                          : new ProcessStartInfo(url) { UseShellExecute = true })) { }
             }
             catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException || ex is System.IO.FileNotFoundException)
             {
