@@ -60,6 +60,7 @@ namespace LanmeLio.Charging.Tests
                     Window.Pump(() => Window.Message(w) == "No battery in this virtual machine");
                     Window.Click(w, "Show demo");
                     Assert.Equal(Verdict.DrainingOnAc, Window.Diagnosis(w).Verdict);
+                    Assert.NotNull(Window.Button(w, "Copy report"));
                 }
             }
         }
