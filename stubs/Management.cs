@@ -83,8 +83,8 @@ namespace System.Management
             Match m = Select.Match(query ?? "");
             if (!m.Success) throw new ManagementException("Invalid query");
             string props = m.Groups["props"].Value.Trim();
-            List<string> selected = props == "*" ? null
-                : props.Split(',').Select(p => p.Trim()).ToList();
+            HashSet<string> selected = props == "*" ? null
+                : new HashSet<string>(props.Split(',').Select(p => p.Trim()), StringComparer.OrdinalIgnoreCase);
             var conditions = new List<Match>();
             if (m.Groups["where"].Success)
             {
@@ -106,7 +106,7 @@ namespace System.Management
                 // WQL compares strings without regard to case.
                 var values = new Dictionary<string, object>(instance, StringComparer.OrdinalIgnoreCase);
                 if (conditions.All(c => Holds(values, c)))
-                    found.Add(new ManagementBaseObject(values, selected == null ? null : new HashSet<string>(selected, StringComparer.OrdinalIgnoreCase)));
+                    found.Add(new ManagementBaseObject(values, selected));
             }
             return new ManagementObjectCollection(found);
         }
