@@ -108,8 +108,11 @@ namespace LanmeLio.Charging.Tests
                 Assert.Single(samples);
                 Window.Pump(() => samples.Count > 1);
                 data.Set(StandIn.Cimv2, "Win32_ComputerSystem", "Manufacturer", "Dell Inc.");
-                var f5 = new Message();
-                Window.Call(w, "ProcessCmdKey", f5, Keys.F5);
+                // F5 goes where the message loop sends keys: to the focused control, which hands it up to the window.
+                Control focused = w.ActiveControl;
+                Assert.True(focused.Focused, "no control has the keyboard focus");
+                var f5 = Message.Create(focused.Handle, 0x100, (IntPtr)Keys.F5, IntPtr.Zero);    // WM_KEYDOWN
+                focused.PreProcessMessage(ref f5);
                 Window.Pump(() => Window.Get<Snapshot>(w, "snap").Machine.Manufacturer == "Dell Inc.");
                 Assert.Single(samples);
             }
