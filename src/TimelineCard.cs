@@ -65,7 +65,7 @@ namespace LanmeLio.Charging
         {
             int h = Pad + TitleHeight;
             h += LaneHeight * 2 + T.S(10) + T.S(14); // lanes + legend
-            h += PlotHeight + T.S(22);              // chart, axis labels, axis title
+            h += PlotHeight + T.S(6) + T.S(22);     // chart, gap, axis labels
             h += Ui.Measure("Ag", T.Small).Height + T.S(14); // power legend
             // At least one line is reserved so the "No changes yet" text fits when there are no
             // events. These spacings must mirror PaintContent.
