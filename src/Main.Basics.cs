@@ -2,14 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
-using System.IO;
 using System.Linq;
-using System.Net.NetworkInformation;
-using System.Web;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using LanmeLio.Kit;
-using System.Management;
 
 namespace LanmeLio.Charging
 {
