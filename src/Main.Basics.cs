@@ -578,28 +578,28 @@ namespace LanmeLio.Charging
 
         private void Do(Fix f)
         {
-            Dictionary<string, string> ctx = LanmeLio.Kit.SiteLinks.Machine(snap == null ? null : snap.Machine);
+            Dictionary<string, string> ctx = SiteLinks.Machine(snap == null ? null : snap.Machine);
             switch (f)
             {
                 case Fix.Charger:
-                    if (snap != null && snap.HasUsbC) LanmeLio.Kit.SiteLinks.With(ctx, "connector", "usb-c");
-                    Links.Open(this, LanmeLio.Kit.SiteLinks.Go("charger", ctx));
+                    if (snap != null && snap.HasUsbC) SiteLinks.With(ctx, "connector", "usb-c");
+                    Links.Open(this, SiteLinks.Go("charger", ctx));
                     break;
                 case Fix.Battery:
                     BatteryFacts b = snap == null ? null : snap.Battery;
-                    if (b != null && LooksLikePart(b.PartName)) LanmeLio.Kit.SiteLinks.With(ctx, "pn", LastWord(b.PartName));
+                    if (b != null && LooksLikePart(b.PartName)) SiteLinks.With(ctx, "pn", LastWord(b.PartName));
                     // The design capacity is rounded to whole watt-hours, so 56.9 is sent as "57".
-                    if (b != null && b.DesignWh != null) LanmeLio.Kit.SiteLinks.With(ctx, "wh", Math.Round(b.DesignWh.Value).ToString());
-                    Links.Open(this, LanmeLio.Kit.SiteLinks.Go("battery", ctx));
+                    if (b != null && b.DesignWh != null) SiteLinks.With(ctx, "wh", Math.Round(b.DesignWh.Value).ToString());
+                    Links.Open(this, SiteLinks.Go("battery", ctx));
                     break;
                 case Fix.Cable:
-                    Links.Open(this, LanmeLio.Kit.SiteLinks.Go("usb-cable", LanmeLio.Kit.SiteLinks.P("type", "c-to-c", "watts", "100")));
+                    Links.Open(this, SiteLinks.Go("usb-cable", SiteLinks.P("type", "c-to-c", "watts", "100")));
                     break;
                 case Fix.ChargeLimitGuide:
-                    Links.Open(this, LanmeLio.Kit.SiteLinks.Go("guide", LanmeLio.Kit.SiteLinks.P("topic", "charge-limit")));
+                    Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "charge-limit")));
                     break;
                 case Fix.NotChargingGuide:
-                    Links.Open(this, LanmeLio.Kit.SiteLinks.Go("guide", LanmeLio.Kit.SiteLinks.P("topic", "laptop-not-charging")));
+                    Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "laptop-not-charging")));
                     break;
                 case Fix.BatterySettings: OpenSettings("ms-settings:batterysaver"); break;
                 case Fix.PowerSettings: OpenSettings("ms-settings:powersleep"); break;
