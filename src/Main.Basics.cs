@@ -184,7 +184,7 @@ namespace LanmeLio.Charging
             UpdateButtons();
 
             // Back-dated five minutes so the demo opens with a log already running.
-            demoStart = DateTime.Now.AddSeconds(-300);
+            demoStart = DateTime.Now.AddSeconds(-Demo.PrefillSeconds);
             // The snapshot, the prefilled samples and later ticks all share demoStart, so they
             // line up on one timeline.
             var snapshot = Demo.Create(s, demoStart);
@@ -384,7 +384,7 @@ namespace LanmeLio.Charging
                 powerStat.Set("—", null, "not reported by this battery", Tone.Neutral);
             else if (cur.RateW.Value > 0.2)
                 powerStat.Set("+" + Num(cur.RateW.Value), "W", "into the battery",
-                              cur.RateW.Value < 10 && cur.Percent < 80 ? Tone.Warn : Tone.Good);
+                              cur.RateW.Value < Analyzer.SlowChargeW && cur.Percent < 80 ? Tone.Warn : Tone.Good);
             else if (cur.RateW.Value < -0.2)
                 powerStat.Set("−" + Num(-cur.RateW.Value), "W",
                               cur.OnAc ? "taken from the battery on the charger" : "taken from the battery",
